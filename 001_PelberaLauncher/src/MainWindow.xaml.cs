@@ -258,7 +258,7 @@ public partial class MainWindow
             // Shell (launcher) self-update — rides the same manifest + the trust anchor the
             // client pack uses. Off the UI thread (the whole check is network work and the
             // page is already up).
-            _ = Task.Run(() => ShellUpdate.TryStageAsync(new PackageSync(_cdn), settings));
+            _ = Task.Run(() => ShellUpdate.TryStageAsync(new PackageSync(_cdn), settings, CancellationToken.None));
         }
         catch (Exception ex)
         {

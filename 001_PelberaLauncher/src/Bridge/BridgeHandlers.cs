@@ -246,7 +246,7 @@ internal static class BridgeHandlers
             // This lambda is not async, so RequireLogin throws synchronously. The caller in
             // HostBridge invokes the handler inside its try, so that still becomes a "forbidden"
             // reply.
-            return Translating(() => content.GetProfileAsync());
+            return Translating(() => content.GetProfileAsync(CancellationToken.None));
         });
 
         bridge.OnAsync("account.getMatches", async _ =>
@@ -254,19 +254,19 @@ internal static class BridgeHandlers
             RequireLogin(auth);
             // Translating returns object?, so the result is cast back to byte[]. The bytes are
             // passed through as raw JSON without being parsed and re-serialized.
-            return new RawJson((byte[])(await Translating(() => content.GetMatchesAsync()))!);
+            return new RawJson((byte[])(await Translating(() => content.GetMatchesAsync(CancellationToken.None)))!);
         });
 
         bridge.OnAsync("account.getStats", async _ =>
         {
             RequireLogin(auth);
-            return new RawJson((byte[])(await Translating(() => content.GetStatsAsync()))!);
+            return new RawJson((byte[])(await Translating(() => content.GetStatsAsync(CancellationToken.None)))!);
         });
 
         bridge.OnAsync("account.getTops", async _ =>
         {
             RequireLogin(auth);
-            return new RawJson((byte[])(await Translating(() => content.GetTopsAsync()))!);
+            return new RawJson((byte[])(await Translating(() => content.GetTopsAsync(CancellationToken.None)))!);
         });
 
         bridge.OnAsync("account.setDisplayName", async p =>
@@ -276,7 +276,7 @@ internal static class BridgeHandlers
             // The generation is captured before the rename is awaited. This lets AdoptPersona tell
             // whether the session changed while the request was in flight.
             var generation = auth.Generation;
-            var update = (GcContentApi.PersonaUpdate)(await Translating(() => content.SetPersonaAsync(wanted)))!;
+            var update = (GcContentApi.PersonaUpdate)(await Translating(() => content.SetPersonaAsync(wanted, CancellationToken.None)))!;
             auth.AdoptPersona(update.Persona, generation);
             // The name reported back is the one the server returned, not the requested one.
             return new { displayName = update.Persona };
@@ -287,7 +287,7 @@ internal static class BridgeHandlers
             RequireLogin(auth);
             // matchId must be a JSON number that fits in a long. A numeric string is rejected.
             var id = ReqLong(p, "matchId");
-            return new RawJson((byte[])(await Translating(() => content.GetMatchDetailAsync(id)))!);
+            return new RawJson((byte[])(await Translating(() => content.GetMatchDetailAsync(id, CancellationToken.None)))!);
         });
 
         // ---- content (news) ----
@@ -295,7 +295,7 @@ internal static class BridgeHandlers
         {
             // The refresh is awaited first, but its failure does not fail the request. Cached
             // items are still listed with stale = true.
-            var fresh = await news.RefreshAsync();
+            var fresh = await news.RefreshAsync(CancellationToken.None);
             return new
             {
                 items = news.List(Optional(p, "locale") ?? config.ResolveLocale()),
@@ -357,7 +357,7 @@ internal static class BridgeHandlers
         {
             var raw = await gameData.GetAsync(
                 Optional(p, "locale"),
-                DefSet.FromWire(Optional(p, "set")));
+                DefSet.FromWire(Optional(p, "set")), CancellationToken.None);
             // A missing data set is reported as a normal result, not an error, so the UI can show
             // a fallback.
             return raw is null

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using Pelbera.Launcher.GameData.Formats;
-using static Pelbera.Launcher.Gc.GcProtocol;
 
 namespace Pelbera.Launcher.GameData;
 
