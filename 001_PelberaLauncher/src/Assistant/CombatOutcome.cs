@@ -1,4 +1,10 @@
-// SKELETON: to be implemented (issue 8)
 namespace Pelbera.Launcher.Assistant;
 
-public enum CombatOutcome { }
+/// <summary>How a player's combat in a round ended. A combat still without a result has no
+/// <see cref="CombatRecord"/>, so there is no "none" here.</summary>
+public enum CombatOutcome
+{
+    Win,
+    Loss,
+    Draw,
+}
