@@ -1,7 +1,5 @@
 using System.Diagnostics;
-using System.Net;
 using System.Runtime.CompilerServices;
-using System.Text;
 using Pelbera.Launcher.Boot;
 using Pelbera.Launcher.Update;
 using Pelbera.Shared;
@@ -10,25 +8,14 @@ namespace Pelbera.Launcher.Tests;
 
 public class GameBootTests
 {
-    /// <summary>The game's server: every login and refresh signs the same player in.</summary>
-    private sealed class SignIn : HttpMessageHandler
-    {
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-            Task.FromResult(request.RequestUri!.AbsolutePath is "/api/auth/login" or "/api/auth/refresh"
-                ? new HttpResponseMessage(HttpStatusCode.OK)
-                {
-                    Content = new StringContent("""{"steamid":"76561197960265729","accessToken":"a","refreshToken":"r","persona":"p"}""",
-                        Encoding.UTF8, "application/json"),
-                }
-                : new HttpResponseMessage(HttpStatusCode.NotFound));
-    }
+    private readonly FakeGcServer _gc = new();
 
-    private static Harness NewHarness() => new(configure: c =>
+    private Harness NewHarness() => new(configure: c =>
     {
-        c.Set("apiBaseUrl", "http://127.0.0.1:1/");
+        FakeGcServer.Configure(c);
         c.Set("gcBridgeHost", "127.0.0.1");
         c.Set("gcBridgePort", 4000);
-    }, gcServer: new SignIn(), gameArgs: ["-novid"]);
+    }, gcServer: _gc, gameArgs: ["-novid"]);
 
     /// <summary>Puts the stand-in game and an emulator placeholder in the install, recorded as installed.</summary>
     private static void InstallStandIn(string dir, [CallerFilePath] string here = "")
@@ -60,7 +47,7 @@ public class GameBootTests
     public async Task Launch_StartsTheGameWithItsFilesAndArguments_AndWatchesItUntilItExits()
     {
         using var h = NewHarness();
-        await h.Bridge.Call("auth.login", new { username = "u", password = "pw" });
+        await _gc.SignIn(h);
         var dir = h.Install.Path;
         InstallStandIn(dir);
 
@@ -74,11 +61,12 @@ public class GameBootTests
 
             var bin = Path.Combine(dir, "bin", "win64");
             var args = await Eventually(() => File.Exists(Path.Combine(bin, "args.txt")) ? File.ReadAllLines(Path.Combine(bin, "args.txt")) : null);
-            Assert.Equal(["-gcbridge_host", "127.0.0.1", "-gcbridge_port", "4000", "-gc_token", "a", "-novid"], args);
+            // The token is the one the refresh before the start fetched.
+            Assert.Equal(["-gcbridge_host", "127.0.0.1", "-gcbridge_port", "4000", "-gc_token", _gc.AccessToken!, "-novid"], args);
             Assert.Equal("480", File.ReadAllText(Path.Combine(bin, "steam_appid.txt")));
             var user = File.ReadAllText(Path.Combine(bin, "steam_settings", "configs.user.ini"));
-            Assert.Contains("account_name=p\n", user);
-            Assert.Contains("account_steamid=76561197960265729\n", user);
+            Assert.Contains($"account_name={_gc.Persona}\n", user);
+            Assert.Contains($"account_steamid={_gc.SteamId}\n", user);
             Assert.Contains($"\"uri\"\t\"{h.Assistant.ListenerUri}\"", File.ReadAllText(Path.Combine(dir, GameBoot.GsiConfigPath)));
         }
         finally
@@ -97,7 +85,7 @@ public class GameBootTests
     {
         using var h = NewHarness();
         Assert.Equal("forbidden", await h.Bridge.Refused("game.launch"));
-        await h.Bridge.Call("auth.login", new { username = "u", password = "pw" });
+        await _gc.SignIn(h);
 
         Assert.Equal("install_incomplete", await h.Bridge.Refused("game.launch"));
         InstallStandIn(h.Install.Path);
