@@ -14,6 +14,11 @@ internal static class TestEnvironment
         Directory.CreateDirectory(Home);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
         Environment.SetEnvironmentVariable("LOCALAPPDATA", Home);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(Home, recursive: true); }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
+        };
     }
 
     /// <summary>A new empty folder under the test home.</summary>
