@@ -14,6 +14,8 @@ public sealed class LauncherConfig
 {
     public static string DefaultPath => Path.Combine(LauncherPaths.Root, "settings.json");
 
+    private static readonly JsonSerializerOptions FileOptions = new() { WriteIndented = true };
+
     private readonly string _path;
     private readonly object _gate = new();
     private readonly JsonObject _values;
@@ -55,7 +57,7 @@ public sealed class LauncherConfig
         lock (_gate)
         {
             _values[key] = value?.DeepClone();
-            Fs.WriteAtomic(_path, Encoding.UTF8.GetBytes(_values.ToJsonString(new JsonSerializerOptions { WriteIndented = true })));
+            Fs.WriteAtomic(_path, Encoding.UTF8.GetBytes(_values.ToJsonString(FileOptions)));
         }
     }
 
