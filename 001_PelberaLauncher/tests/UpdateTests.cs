@@ -14,6 +14,9 @@ internal sealed class TestCdn : IDisposable
     private static readonly Categorizer Rules = new([("**/*.cfg", FileCategory.Once)]);
     private readonly HttpListener _listener = new();
 
+    /// <summary>While set, each request waits for the task it answers for the requested file.</summary>
+    public Func<string, Task>? Hold;
+
     public TestCdn()
     {
         _listener.Prefixes.Add(Url);
@@ -25,6 +28,7 @@ internal sealed class TestCdn : IDisposable
             {
                 var ctx = await _listener.GetContextAsync();
                 var path = Path.Combine(Root, ctx.Request.Url!.AbsolutePath.TrimStart('/'));
+                if (Hold is { } hold) await hold(path);
                 try
                 {
                     if (File.Exists(path)) await ctx.Response.OutputStream.WriteAsync(await File.ReadAllBytesAsync(path));
@@ -202,6 +206,33 @@ public sealed class UpdateTests
         // Same size and record: only hashing finds it.
         await h.Update.CheckNowAsync();
         Assert.Equal("Ready", h.Update.State);
+
+        // Cancelled while it fetches what it found, the install still needs the update.
+        var hold = new TaskCompletionSource();
+        cdn.Hold = p => p.Contains("objects") ? hold.Task : Task.CompletedTask;
+        var verify = h.Update.FullVerifyAsync();
+        while (h.Update.State != "Downloading") await Task.Delay(10);
+        h.Update.Cancel();
+        await verify;
+        hold.SetResult();
+        Assert.Equal("NeedsUpdate", h.Update.State);
+        Assert.Equal(1, Field<int>(await h.Bridge.Call("update.check"), "downloadFiles"));
+        Assert.Equal("ALPHA", Game(h, "a.txt"));
+
+        // Cancelled before it found anything, the state it started from stands.
+        var latest = Path.Combine(cdn.Root, "game", ManifestFormat.LatestFileName);
+        File.Move(latest, latest + ".off");
+        await h.Update.StartAsync();
+        Assert.Equal("Error", h.Update.State);
+        File.Move(latest + ".off", latest);
+        hold = new TaskCompletionSource();
+        cdn.Hold = _ => hold.Task;
+        verify = h.Update.FullVerifyAsync();
+        while (h.Update.State != "Verifying") await Task.Delay(10);
+        h.Update.Cancel();
+        await verify;
+        hold.SetResult();
+        Assert.Equal("Error", h.Update.State);
 
         await h.Bridge.Call("update.fullVerify");
         await h.Update.CheckNowAsync();

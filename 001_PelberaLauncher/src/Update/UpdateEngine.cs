@@ -207,25 +207,31 @@ public sealed class UpdateEngine : IDisposable
 
   async Task RunFullVerifyAsync(CancellationToken ct)
   {
+    // Captured before Verifying replaces it.
+    var restoreState = _state;
+    UpdatePlan? plan = null;
     try
     {
       SetState("Verifying");
       var (resolved, _) = await ResolveGameAsync(ct);
       // Reports progress in files through EmitVerify.
-      var plan = Differ.FullVerify(resolved.Manifest, _install.Path, EmitVerify, ct);
+      plan = Differ.FullVerify(resolved.Manifest, _install.Path, EmitVerify, ct);
       if (plan.IsEmpty)
       {
         SetState("Ready");
         return;
       }
       // Re-materialize exactly what was missing or corrupted.
+      SetDelta(plan);
       SetState("Downloading");
       await _sync.DownloadApplyAsync(resolved, plan, _install.Path, EmitDownload, ct);
       SetState("Ready");
     }
     catch (OperationCanceledException)
     {
-      SetState("Ready");
+      // A cancelled re-download leaves the damaged files still needing it; a verify cancelled
+      // before it found any leaves the state it started from.
+      SetState(plan is null ? restoreState : "NeedsUpdate");
     }
     catch (Exception)
     {
