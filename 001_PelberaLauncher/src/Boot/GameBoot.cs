@@ -7,7 +7,7 @@ using Pelbera.Launcher.Update;
 namespace Pelbera.Launcher.Boot;
 
 /// <summary>
-/// Starts the game from an install and watches it, one game at a time (contract-launcher.md §2).
+/// Starts the game from an install and watches it, one game at a time.
 /// Before each start it writes the per-machine files the packages leave out: the emulator's
 /// settings (<see cref="GbeAssets"/>) and the game-state-integration config that points the game
 /// at the assistant's listener. Posts <c>game.started</c> {pid} and <c>game.exited</c>

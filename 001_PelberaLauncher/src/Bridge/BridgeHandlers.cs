@@ -12,8 +12,7 @@ using Pelbera.Shared;
 
 namespace Pelbera.Launcher.Bridge;
 
-/// <summary>Implementations of the UI↔host contract
-/// (launcher/docs/ui-backend-contract.md §5–§8): window, locale, settings,
+/// <summary>Implementations of the UI↔host contract: window, locale, settings,
 /// update, launch, session, account, news, install and assistant methods.
 /// The GC API is reached through <see cref="Auth.AuthSession"/> (login,
 /// registration, session) and <see cref="Content.ContentService"/> (profile,
@@ -26,7 +25,7 @@ namespace Pelbera.Launcher.Bridge;
 /// error code of the underlying <see cref="GcApiException"/>.</summary>
 internal static class BridgeHandlers
 {
-    /// <summary>Length bounds for a visible name (UI-contract §8.4). The
+    /// <summary>Length bounds for a visible name. The
     /// aggregator re-validates server-side and stays the authority; these
     /// mirror it so an out-of-range name is rejected before the wire.</summary>
     private const int DisplayNameMinCodePoints = 3;
@@ -128,9 +127,9 @@ internal static class BridgeHandlers
             return null;
         });
 
-        // ---- update actions (contract-update.md U6; ui-backend-contract §7.6)
+        // ---- update actions
         // check → the engine's current snapshot.
-        // start / fullVerify are refused while the game runs (§8.1).
+        // start / fullVerify are refused while the game runs.
         // The result events on the bus say how each run ended.
         bridge.On("update.check", _ => update.Check());
         bridge.On("update.start", _ =>
@@ -161,15 +160,14 @@ internal static class BridgeHandlers
             // Identity that started this boot flow. The refresh below awaits,
             // and in it AuthSession may tear the session down and start a NEW
             // login, which must NOT then have its token launched as this
-            // identity's game. Generation bumps on every install and clear
-            // (contract-auth.md §5.3).
+            // identity's game. Generation bumps on every install and clear.
             var generation = auth.Generation;
-            // One launch never runs two instances (contract-launcher.md §2.2).
+            // One launch never runs two instances.
             // Refuse here, before the refresh, so the running game and the
             // session state are never touched.
             if (gameBoot.IsRunning)
                 throw BridgeException.Forbidden("game already running");
-            // Hand the game fresh credentials (contract-launcher.md §2.1). A
+            // Hand the game fresh credentials. A
             // refresh that fails is not fatal — the cached token is used.
             var token = auth.AccessToken;
             // Only GcApiException is absorbed here. Any other failure of the refresh ends the
@@ -195,7 +193,7 @@ internal static class BridgeHandlers
                 // The mode gate disagreed with the index (deleted game
                 // folder, interrupted first install). Say so directly and
                 // re-check, instead of the generic unexpected-condition
-                // failure (contract-update.md U5; contract-launcher.md §3.2).
+                // failure.
                 update.Recheck();
                 // Recheck runs before the throw, so the updater already reflects the broken
                 // install when the UI reacts to this error.
@@ -316,7 +314,7 @@ internal static class BridgeHandlers
         // ---- game client: install details + move ----
         bridge.On("client.getInfo", _ => ClientInfo(install));
 
-        // contract-update.md U7: the moving op. The host engine's
+        // The moving op. The host engine's
         // transaction discipline gives the UI its per-step progress, all-or-
         // none failure and resumable pending state. Refused while the game
         // is running.
@@ -341,13 +339,12 @@ internal static class BridgeHandlers
 
         // ---- assistant (GSI) ----
         // Backend → renderer PUSH events are registered by AssistantService
-        // itself (contract-assistant.md §4.2, §8.4 seq rules) — mapping
+        // itself, numbered by seq — mapping
         // gsi_connected/gsi_snapshot/status_changed plus the
         // updated→assistant.update projection. assistant.getState returns the
         // last PUBLISHED snapshot (the initial one before the first match):
         // reads and pushes share the engine's single ordered output, so a
-        // request can't observe a store ahead of its push (contract-assistant
-        // §8.3).
+        // request can't observe a store ahead of its push.
         bridge.On("assistant.getState", _ =>
             GsiJson.Raw(assistant.CurrentState()));
 
@@ -386,8 +383,7 @@ internal static class BridgeHandlers
     }
 
     /// <summary>Gate for operations that need a game account (profile,
-    /// history, launch) — <c>forbidden</c> without session
-    /// (contract-auth.md §5.2).</summary>
+    /// history, launch) — <c>forbidden</c> without session.</summary>
     private static void RequireLogin(AuthSession auth)
     {
         if (!auth.LoggedIn)
@@ -396,7 +392,7 @@ internal static class BridgeHandlers
 
     /// <summary>Gate for game-folder mutations that the running game process
     /// must not observe: starting an update or a full verify, or moving the
-    /// install (UI-backend-contract §8.1).</summary>
+    /// install.</summary>
     private static void RequireGameStopped(GameBoot gameBoot)
     {
         if (gameBoot.IsRunning)
@@ -413,7 +409,7 @@ internal static class BridgeHandlers
     }
 
     /// <summary>Reads the optional camelCase <c>rememberMe</c> param (absent
-    /// → false) for login/register (UI-backend-contract §5.8). Anything else
+    /// → false) for login/register. Anything else
     /// — a non-boolean value, a non-object params body — is treated as false
     /// rather than rejected: the field is purely a "keep me signed in"
     /// preference on an otherwise well-formed request, so a malformed
@@ -432,7 +428,7 @@ internal static class BridgeHandlers
 
     /// <summary>Translates <see cref="GcApiException"/> into
     /// <see cref="BridgeException"/> carrying the exception's contract error
-    /// code (contract-auth.md §4).</summary>
+    /// code.</summary>
     private static async Task<object?> Translating<T>(Func<Task<T>> call)
     {
         try
@@ -448,7 +444,7 @@ internal static class BridgeHandlers
         }
     }
 
-    /// <summary>Visible-name checks the launcher does itself (UI-contract §8.4):
+    /// <summary>Visible-name checks the launcher does itself:
     /// 3–20 code points after trim, no control characters. The aggregator
     /// re-validates; this only catches obvious errors early.</summary>
     internal static string ValidateDisplayName(string raw)
@@ -472,8 +468,7 @@ internal static class BridgeHandlers
         return name;
     }
 
-    /// <summary>Very light e-mail shape check — server rules are the authority
-    /// (UI-contract §8.1).</summary>
+    /// <summary>Very light e-mail shape check — server rules are the authority.</summary>
     internal static bool LooksLikeEmail(string email)
     {
         var atIndex = email.IndexOf('@');
@@ -486,7 +481,7 @@ internal static class BridgeHandlers
             && !email.Any(char.IsWhiteSpace);
     }
 
-    /// <summary>Setting-specific value validation from the contract (§4.1) — a bad
+    /// <summary>Setting-specific value validation from the contract — a bad
     /// value is <c>invalid_params</c>, a key not writable from the UI is
     /// <c>forbidden</c>. Returns the value to store (paths normalized).</summary>
     internal static JsonNode ValidateSetting(string key, JsonNode? value)
@@ -535,7 +530,7 @@ internal static class BridgeHandlers
         }
 
         // UNC can be hidden behind a reparse point: validate the target of a
-        // symlink/junction, not just its lexical path (contract-future.md AF6).
+        // symlink/junction, not just its lexical path.
         var info = new DirectoryInfo(full).ResolveLinkTarget(returnFinalTarget: true);
         if (info is not null)
         {

@@ -4,8 +4,8 @@ using System.Text.Json.Nodes;
 
 namespace Pelbera.Launcher.Bridge;
 
-/// <summary>Host side of the UI↔backend IPC (launcher/docs/ui-backend-
-/// contract.md §3): binds to the WebView2 host object <c>UI</c>, dispatches
+/// <summary>Host side of the UI↔backend IPC:
+/// binds to the WebView2 host object <c>UI</c>, dispatches
 /// requests to registered method handlers, and can push events to the UI.
 ///
 /// Threading: <c>WebMessageReceived</c> arrives on the UI thread; handlers run
