@@ -59,7 +59,7 @@ public sealed class Categorizer
     ];
 
     // Compiled (Glob, Category) pairs. Set by the constructor.
-    private readonly (Glob Re, FileCategory Cat)[] _rules;
+    private readonly (Glob Glob, FileCategory Cat)[] _rules;
 
     /// <summary>
     /// Build the matcher. <paramref name="overrides"/> are extra pattern+category rows added after the
@@ -90,9 +90,9 @@ public sealed class Categorizer
         var best = FileCategory.Normal;
         // Order of the rules does not matter: only a strictly higher category replaces best, so a
         // tie keeps the earlier match.
-        foreach (var (re, cat) in _rules)
+        foreach (var (glob, cat) in _rules)
             // Highest category rank wins (e.g. **/*.vpk → Critical outranks the default Normal).
-            if (cat > best && re.IsMatch(path))
+            if (cat > best && glob.IsMatch(path))
                 best = cat;
         // Example: "SAVE/x.vpk" matches Ignored and Critical, and Ignored outranks Critical, so
         // the file is Ignored.
