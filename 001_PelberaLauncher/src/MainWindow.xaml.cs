@@ -38,7 +38,7 @@ public partial class MainWindow
     // Assistant
     private AssistantService? _assistant;
 
-    // Game data (team icons on the Bets page)
+    // Game data (the catalog and icons behind assistant.getGameData)
     private GameDataService? _gameData;
     /// <summary>
     /// NavigationCompleted fires on every navigation. This flag keeps the game-data warm-up to one
@@ -208,7 +208,7 @@ public partial class MainWindow
                 _config.GetString("newsCdnBaseUrl") ?? "https://cdn.launcher-host.example/news/",
                 LauncherPaths.News, settings.TrustKey);
 
-            // Game data (team -> heroes mapping for the team icons shown on the Bets page). WarmUp is
+            // Game data (the catalog and icons behind assistant.getGameData). WarmUp is
             // queued after the page has loaded, not here.
             _gameData = new GameDataService(install, () => _config.ResolveLocale());
 

@@ -1,7 +1,7 @@
 namespace Pelbera.Launcher.GameData;
 
 /// <summary>
-/// The paths under an Pelbera install that the catalog is built from, as one source of truth.
+/// The paths under a Pelbera install that the catalog is built from, as one source of truth.
 /// </summary>
 /// <remarks>
 /// Artifacts derived from these files must be invalidated when any of them changes —
