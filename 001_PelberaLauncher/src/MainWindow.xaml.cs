@@ -152,7 +152,7 @@ public partial class MainWindow
 
             // Deny: pages from any other origin cannot reach these files at all.
             core.SetVirtualHostNameToFolderMapping(
-                "app.pelbera", uiDir, CoreWebView2HostResourceAccessKind.Deny);
+                WebContent.VirtualHost, uiDir, CoreWebView2HostResourceAccessKind.Deny);
             // The mapped folder must exist before mapping. CreateDirectory does nothing if it is
             // already there.
             Directory.CreateDirectory(GameDataService.IconRoot);
@@ -364,7 +364,7 @@ public partial class MainWindow
     /// <summary>
     /// Zero until the source is initialized. Every access builds a new helper.
     /// </summary>
-    private nint Handle => new System.Windows.Interop.WindowInteropHelper(this).Handle;
+    private nint Handle => new WindowInteropHelper(this).Handle;
 
     /// <summary>Remembers the state to restore to and reports the change to the UI.</summary>
     private void OnStateChanged(object? sender, EventArgs e)

@@ -2,9 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace Pelbera.Launcher.Assistant;
 
-
-using System.Collections.Generic;
-
 /// <summary>
 /// Record equality compares the Keywords list by reference, not by its contents.
 /// </summary>

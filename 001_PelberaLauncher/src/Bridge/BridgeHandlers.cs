@@ -44,7 +44,7 @@ internal static class BridgeHandlers
         GameBoot gameBoot,
         ContentService content,
         NewsStore news,
-        Assistant.AssistantService assistant,
+        AssistantService assistant,
         GameDataService gameData,
         IInstallLocation install,
         Action onLocaleChanged)

@@ -55,7 +55,7 @@ public sealed class HostBridge : IBridgeEvents, IBridgeRegistry
         {
             // Valid JSON that is not an object, such as an array or a literal, becomes null and is
             // dropped below.
-            request = System.Text.Json.Nodes.JsonNode.Parse(e.WebMessageAsJson) as JsonObject;
+            request = JsonNode.Parse(e.WebMessageAsJson) as JsonObject;
         }
         catch (Exception)
         {
