@@ -348,8 +348,7 @@ internal static class BridgeHandlers
         bridge.On("assistant.getState", _ =>
             GsiJson.Raw(assistant.CurrentState()));
 
-        // ---- game data (static; bundled, refreshed from the CDN,
-        // DefinitionSet v2) ----
+        // ---- game data (static; built from the install, per definition set) ----
         bridge.OnAsync("assistant.getGameData", async p =>
         {
             var raw = await gameData.GetAsync(
