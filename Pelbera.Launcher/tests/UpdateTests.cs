@@ -218,11 +218,15 @@ public sealed class UpdateTests
         Assert.Equal("NeedsUpdate", h.Update.State);
         Assert.Equal(1, Field<int>(await h.Bridge.Call("update.check"), "downloadFiles"));
         Assert.Equal("ALPHA", Game(h, "a.txt"));
+        // The next update fetches what the cancelled verify found.
+        await h.Update.StartAsync();
+        Assert.Equal("alpha", Game(h, "a.txt"));
+        File.WriteAllText(Path.Combine(h.Install.Path, "a.txt"), "ALPHA");
 
         // Cancelled before it found anything, the state it started from stands.
         var latest = Path.Combine(cdn.Root, "game", ManifestFormat.LatestFileName);
         File.Move(latest, latest + ".off");
-        await h.Update.StartAsync();
+        await h.Update.CheckNowAsync();
         Assert.Equal("Error", h.Update.State);
         File.Move(latest + ".off", latest);
         hold = new TaskCompletionSource();

@@ -32,6 +32,10 @@ public sealed class UpdateEngine : IDisposable
 
   long _deltaFiles;
 
+  // What the last full verify found missing or corrupted: sizes and records cannot see it, so
+  // every plan fetches it until it is applied.
+  HashSet<string> _found = [];
+
   CancellationTokenSource? _cts;
 
   volatile bool _authGated;
@@ -192,6 +196,7 @@ public sealed class UpdateEngine : IDisposable
         return;
       }
       await _sync.DownloadApplyAsync(resolved, plan, _install.Path, EmitDownload, ct);
+      _found = [];
       SetState("Ready");
     }
     catch (OperationCanceledException)
@@ -216,6 +221,7 @@ public sealed class UpdateEngine : IDisposable
       var (resolved, _) = await ResolveGameAsync(ct);
       // Reports progress in files through EmitVerify.
       plan = Differ.FullVerify(resolved.Manifest, _install.Path, EmitVerify, ct);
+      _found = [.. plan.Apply.Select(f => f.Path)];
       if (plan.IsEmpty)
       {
         SetState("Ready");
@@ -225,6 +231,7 @@ public sealed class UpdateEngine : IDisposable
       SetDelta(plan);
       SetState("Downloading");
       await _sync.DownloadApplyAsync(resolved, plan, _install.Path, EmitDownload, ct);
+      _found = [];
       SetState("Ready");
     }
     catch (OperationCanceledException)
@@ -287,7 +294,8 @@ public sealed class UpdateEngine : IDisposable
   async Task<(UpdatePlan Plan, CdnClient.Resolved Resolved)> ResolveGamePlanAsync(CancellationToken ct)
   {
     var (resolved, state) = await ResolveGameAsync(ct);
-    return (Differ.Quick(state, resolved.Manifest, _install.Path), resolved);
+    var plan = Differ.Quick(state, resolved.Manifest, _install.Path);
+    return (new UpdatePlan { Apply = [.. plan.Apply.Union(resolved.Manifest.Files.Where(f => _found.Contains(f.Path)))], Delete = plan.Delete }, resolved);
   }
 
   void SetState(string state)
